@@ -20,12 +20,12 @@ namespace AIRemoteRepair
         public static string PublicInfo {
             get {
                 string common = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-                return Path.Combine(common, @"AIRemoteRepair\public\client-info.json");
+                return Path.Combine(common, "AIRemoteRepair", "public", "client-info.json");
             }
         }
         public static readonly string[] TailscaleCandidates = new[] {
-            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), @"Tailscale\tailscale.exe"),
-            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), @"Tailscale\tailscale.exe")
+            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "Tailscale", "tailscale.exe"),
+            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), "Tailscale", "tailscale.exe")
         };
     }
 
