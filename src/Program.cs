@@ -96,15 +96,14 @@ namespace AIRemoteRepair
                     StandardOutputEncoding = std.Text.Encoding.UTF8
                 };
                 using (var p = Process.Start(psi)) {
-                    // stdout is read to the end before WaitForExit, so the timeout only starts
-                    // counting once the child has closed its output; a child that hangs with the
-                    // pipe open blocks here, not at the timeout.
-                    string stdout = p.StandardOutput.ReadToEnd();
+                    // stdout is read in the background while WaitForExit counts the timeout, so a
+                    // child that hangs with the pipe open is killed at the timeout.
+                    var stdout = p.StandardOutput.ReadToEndAsync();
                     // On timeout the child is killed and null is returned, with exitCode still -1,
                     // so callers treat it as a failed run.
                     if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return null; }
                     exitCode = p.ExitCode;
-                    return stdout;
+                    return stdout.Result;
                 }
             } catch { return null; }
         }

@@ -84,6 +84,21 @@ namespace AIRemoteRepair.Tests
         }
 
         [Fact]
+        public void HangingCliFallsThroughAfterTimeout()
+        {
+            string dir = EmptyDir();
+            string cli = Path.Combine(dir, "Tailscale", "tailscale.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(cli));
+            File.WriteAllText(cli, "#!/bin/sh\nexec sleep 120\n");
+            Process.Start("chmod", "+x \"" + cli + "\"").WaitForExit();
+
+            var watch = Stopwatch.StartNew();
+            var snap = Take(dir);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "took " + watch.Elapsed);
+            Assert.NotEqual("cli", snap.Source);
+        }
+
+        [Fact]
         public void SshOpenWhilePort22Listens()
         {
             var listener = new TcpListener(IPAddress.Loopback, 22);
