@@ -256,6 +256,7 @@ namespace AIRemoteRepair
 
         Label _dot, _headline, _detail, _ipVal, _hostVal, _sshVal, _checkedVal, _feedback;
         Button _reportBtn;
+        bool _checking;
 
         public StatusForm()
         {
@@ -269,9 +270,8 @@ namespace AIRemoteRepair
 
             BuildUi();
 
-            // Each tick starts a new background check. A check can take over 5 s (1 s port probe
-            // plus 5 s per CLI candidate), so checks can overlap and the last one to finish
-            // decides what is shown.
+            // Each tick starts a new background check unless one is still running; a check can
+            // take over 5 s (1 s port probe plus 5 s per CLI candidate).
             _timer.Interval = 5000;
             _timer.Tick += (s, e) => Refresh_();
             _timer.Start();
@@ -333,11 +333,13 @@ namespace AIRemoteRepair
 
         void Refresh_()
         {
+            if (_checking) return;
+            _checking = true;
             var bw = new System.ComponentModel.BackgroundWorker();
             bw.DoWork += (s, e) => e.Result = Status.Take();
             // RunWorkerCompleted runs on the UI thread, so Apply may touch controls; a failed
             // check keeps the previous display.
-            bw.RunWorkerCompleted += (s, e) => { if (e.Error == null) Apply((Snapshot)e.Result); };
+            bw.RunWorkerCompleted += (s, e) => { _checking = false; if (e.Error == null) Apply((Snapshot)e.Result); };
             bw.RunWorkerAsync();
         }
 
