@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using std = System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -48,7 +47,7 @@ namespace AIRemoteRepair
             var info = new ClientInfo();
             try {
                 if (!File.Exists(Paths.PublicInfo)) return info;
-                string text = File.ReadAllText(Paths.PublicInfo, std.Text.Encoding.UTF8);
+                string text = File.ReadAllText(Paths.PublicInfo, Encoding.UTF8);
                 var d = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
                 if (d == null) return info;
                 string p = Str(d, "ProductName");
@@ -93,7 +92,7 @@ namespace AIRemoteRepair
             try {
                 var psi = new ProcessStartInfo(path, args) {
                     UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
-                    StandardOutputEncoding = std.Text.Encoding.UTF8
+                    StandardOutputEncoding = Encoding.UTF8
                 };
                 using (var p = Process.Start(psi)) {
                     // stdout is read in the background while WaitForExit counts the timeout, so a
@@ -389,7 +388,7 @@ namespace AIRemoteRepair
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     var req = (HttpWebRequest)WebRequest.Create(info.ReportUrl);
                     req.Method = "POST"; req.ContentType = "application/json"; req.Timeout = 15000;
-                    byte[] body = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Status.ToJson(snap, info)));
+                    byte[] body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Status.ToJson(snap, info)));
                     req.ContentLength = body.Length;
                     using (var rs = req.GetRequestStream()) rs.Write(body, 0, body.Length);
                     using (var resp = (HttpWebResponse)req.GetResponse()) e.Result = (int)resp.StatusCode;
