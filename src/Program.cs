@@ -199,9 +199,9 @@ namespace AIRemoteRepair
                 return snap;
             }
 
-            string ip2 = Probe.TailscaleInterfaceIP();
-            if (ip2 != null) {
-                snap.Source = "interface"; snap.Ip = ip2;
+            string interfaceIp = Probe.TailscaleInterfaceIP();
+            if (interfaceIp != null) {
+                snap.Source = "interface"; snap.Ip = interfaceIp;
                 snap.Overall = Overall.Warn; snap.Headline = "應可連線(未完全確認)";
                 snap.Detail = "已取得維修網路位址,但無法向服務確認線上狀態。可先把 IP 回報給技師測試。";
             } else {
