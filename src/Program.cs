@@ -66,6 +66,10 @@ namespace AIRemoteRepair
     }
 
     // ---- status engine ----
+    /// <summary>
+    /// Snapshot defaults describe the not-reachable case: Bad, no IP, Source "none".
+    /// Status.Take only overwrites them once a probe succeeds.
+    /// </summary>
     class Snapshot
     {
         public Overall Overall = Overall.Bad;
@@ -73,10 +77,6 @@ namespace AIRemoteRepair
         public string  Detail = "";
         public string  Ip = null;
         public string  Fqdn = null;
-        /// <summary>
-        /// Snapshot defaults describe the not-reachable case: Bad, no IP, Source "none".
-        /// Status.Take only overwrites them once a probe succeeds.
-        /// </summary>
         public string  Computer = Environment.MachineName;
         public bool    SshOpen = false;
         public string  BackendState = null;
